@@ -146,12 +146,12 @@ namespace Alrero.ServiceProxy.Generic
                     break;
                 case ServiceType.WCF:
                     // WCF channels implement IChannel; Close ends the channel gracefully rather
-                    // than aborting it.
+                    // than aborting it. The factory stays open: it is shared per address through
+                    // AppDomainCacheHelper with the next instances.
                     var channelProxy = this.__serviceProxy as IChannel;
                     if (channelProxy != null)
                         channelProxy.Close();
                     this.__serviceProxy = null;
-                    this.__wcfServiceFactory.Dispose();
                     this.__wcfServiceFactory = null;
                     break;
             }

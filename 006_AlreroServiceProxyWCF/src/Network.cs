@@ -11,14 +11,14 @@ namespace Alrero.ServiceProxy.WCF
   {
     #region //private methods
     /// <summary>
-    /// Enum.Parse matches member names case-sensitively; any text that is not a member name maps to
-    /// Unknown, which sorts last.
+    /// A URI scheme (http, https, net.tcp, net.pipe) matches the member of that name without its dot,
+    /// ignoring case; any other text maps to Unknown, which sorts last.
     /// </summary>
     private static Scheme GetScheme( string scheme )
     {
       try
       {
-        return (Scheme)Enum.Parse( typeof( Scheme ) , scheme );
+        return (Scheme)Enum.Parse( typeof( Scheme ) , scheme?.Replace( "." , "" ) , true );
       }
       catch( ArgumentNullException )
       {

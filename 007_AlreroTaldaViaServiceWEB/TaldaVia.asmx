@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" Class="Alrero.TaldaVia.ServiceWEB.TaldaVia" %>
