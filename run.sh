@@ -11,7 +11,6 @@ WEB_PORT=${WEB_PORT:-8080}
 BACKEND_PORT=${BACKEND_PORT:-8082}
 FASTCGI_PORT=${FASTCGI_PORT:-9001}
 out=$PWD/out
-export MONO_ENV_OPTIONS=${MONO_ENV_OPTIONS:---debug}
 
 dotnet build TaldaVia.slnx -nologo -v q -clp:ErrorsOnly
 

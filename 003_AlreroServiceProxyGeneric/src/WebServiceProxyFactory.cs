@@ -90,7 +90,7 @@ namespace Alrero.ServiceProxy.WS
                 .DefineDynamicModule(typeof(IServiceContract).Name + "WebServiceProxy")
                 .DefineType(typeof(IServiceContract).Name + "WebServiceProxy", TypeAttributes.Public, typeof(SoapHttpClientProtocol), new[] { typeof(IServiceContract) });
             type.SetCustomAttribute(new CustomAttributeBuilder(
-                typeof(WebServiceBindingAttribute).GetConstructor(new[] { typeof(string), typeof(string) }), new object[] { binding.Name, binding.ServiceDescription.TargetNamespace }));
+                typeof(WebServiceBindingAttribute).GetConstructor(new[] { typeof(string), typeof(string) }), new object[] { binding.Name, wsdl.TargetNamespace }));
 
             foreach (MethodInfo method in typeof(IServiceContract).GetMethods())
             {
