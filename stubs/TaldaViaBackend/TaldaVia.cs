@@ -69,9 +69,14 @@ namespace TaldaViaBackend
             return Data.EquipoVehiculos.Where(e => vehicles.Contains(e.VehiculoId)).ToList();
         }
 
+        private static List<int> ClientDeviceIds(SessionInformation Session)
+        {
+            return ClientDevices(Session).Select(e => e.EquipoVehiculoId).ToList();
+        }
+
         private static IEnumerable<Chip> ClientChips(SessionInformation Session)
         {
-            List<int> devices = ClientDevices(Session).Select(e => e.EquipoVehiculoId).ToList();
+            List<int> devices = ClientDeviceIds(Session);
             return Data.Chips.Where(c => devices.Contains(c.EquipoVehiculoId));
         }
 
@@ -109,7 +114,7 @@ namespace TaldaViaBackend
 
         public Alertas GetAlertas(SessionInformation Session)
         {
-            List<int> devices = ClientDevices(Session).Select(e => e.EquipoVehiculoId).ToList();
+            List<int> devices = ClientDeviceIds(Session);
             return ToList<Alertas, Alerta>(Data.Alertas.Where(a => devices.Contains(a.EquipoVehiculoId)));
         }
 
@@ -129,7 +134,7 @@ namespace TaldaViaBackend
         /// </summary>
         public UltimoPuntos GetUltimosPuntos(SessionInformation Session)
         {
-            List<int> devices = ClientDevices(Session).Select(e => e.EquipoVehiculoId).ToList();
+            List<int> devices = ClientDeviceIds(Session);
             return ToList<UltimoPuntos, UltimoPunto>(Data.UltimoPuntos.Where(p => devices.Contains(p.EquipoVehiculoId))
                 .GroupBy(p => p.EquipoVehiculoId).Select(g => g.OrderByDescending(p => p.Fecha).First()));
         }
