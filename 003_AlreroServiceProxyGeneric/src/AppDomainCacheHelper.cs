@@ -5,26 +5,33 @@ namespace Alrero.ServiceProxy.Generic
 {
     /// <summary>
     /// The dictionary is held in the AppDomain data slot, so entries live as long as the AppDomain
-    /// and are shared by every caller in it.
+    /// and are shared by every caller in it; every access goes through one lock for the AppDomain.
     /// </summary>
     public class AppDomainCacheHelper
     {
         private const string CacheName = "AppDomainCahceHelper";
+        private static readonly object _lock = new object();
         private AppDomainCacheHelper()
         { }
 
         public static object GetObject(string Key)
         {
-            object returnObj = null;
-            Dictionary<string, object> list = GetCache();
-            if (list.ContainsKey(Key))
-                returnObj = list[Key];
-            return returnObj;
+            lock (_lock)
+            {
+                object returnObj = null;
+                Dictionary<string, object> list = GetCache();
+                if (list.ContainsKey(Key))
+                    returnObj = list[Key];
+                return returnObj;
+            }
         }
         public static void RemoveObject(string Key)
         {
-            Dictionary<string, object> list = GetCache();
-            list.Remove(Key);
+            lock (_lock)
+            {
+                Dictionary<string, object> list = GetCache();
+                list.Remove(Key);
+            }
         }
         /// <summary>
         /// Never overwrites: returns false and keeps the existing value when the key is already
@@ -32,14 +39,17 @@ namespace Alrero.ServiceProxy.Generic
         /// </summary>
         public static bool SetObject(string Key, object Data)
         {
-            bool success = false;
-            Dictionary<string, object> list = GetCache();
-            if (!list.ContainsKey(Key))
+            lock (_lock)
             {
-                list.Add(Key, Data);
-                success = true;
+                bool success = false;
+                Dictionary<string, object> list = GetCache();
+                if (!list.ContainsKey(Key))
+                {
+                    list.Add(Key, Data);
+                    success = true;
+                }
+                return success;
             }
-            return success;
         }
 
         private static Dictionary<string, object> GetCache()

@@ -146,10 +146,13 @@ namespace Alrero.ServiceProxy.Generic
                     break;
                 case ServiceType.WCF:
                     // WCF channels implement IChannel; Close ends the channel gracefully rather
-                    // than aborting it. The factory stays open: it is shared per address through
+                    // than aborting it, but a faulted channel can't be closed, so it is aborted.
+                    // The factory stays open: it is shared per address through
                     // AppDomainCacheHelper with the next instances.
                     var channelProxy = this.__serviceProxy as IChannel;
-                    if (channelProxy != null)
+                    if (channelProxy != null && channelProxy.State == CommunicationState.Faulted)
+                        channelProxy.Abort();
+                    else if (channelProxy != null)
                         channelProxy.Close();
                     this.__serviceProxy = null;
                     this.__wcfServiceFactory = null;

@@ -39,7 +39,7 @@ namespace Alrero.ServiceProxy.WCF
     /// <summary>
     /// Resolution runs inside the lock, so callers for any address wait while one description
     /// downloads. An entry is stored only when the first endpoint's contract carries a timestamp;
-    /// otherwise the lookup on return throws KeyNotFoundException.
+    /// otherwise the resolved endpoints are returned without being stored.
     /// </summary>
     internal static ServiceEndpointCollection Get(Uri serviceMexAddress)
     {
@@ -56,6 +56,8 @@ namespace Alrero.ServiceProxy.WCF
             DateTime tstamp = ( (WsdlContractTimestampAttribute)ss[ 0 ].Contract.Behaviors[ typeof( WsdlContractTimestampAttribute ) ] ).TimeStamp;
             _repository.Add( serviceMexAddress , new ServiceEndpointsRepositoryItem( tstamp , ss ) );
           }
+          else
+            return ss;
         }
 
         return _repository[ serviceMexAddress ].ServiceEndpoints;

@@ -88,16 +88,18 @@ namespace Alrero.ServiceProxy.WCF
 
       // choose best zone endpoint
       ServiceEndpoint serviceEndpoint = GetBestServiceEndpoint( serviceEndpoints );
+      if( serviceEndpoint == null )
+        throw new EndpointNotFoundException( string.Format( "No endpoint published at {0} is in an accepted security zone and scheme." , address ) );
 
-      // The chosen endpoint belongs to the cached collection, so these settings change the binding
-      // seen by later factories for the same address too.
+      // When the collection is cached, the chosen endpoint belongs to it, so these settings change
+      // the binding seen by later factories for the same address too.
       serviceEndpoint.Binding.ReceiveTimeout = BindingInfo.receiveTimeout;
       serviceEndpoint.Binding.SendTimeout = BindingInfo.sendTimeout;
 
       #region //normalize binding
-      // Set by name because the binding type is known only after import; the first missing
-      // property skips the rest of this block. The int cast keeps sizes meaningful only up to
-      // Int32.MaxValue.
+      // Set by name because the binding type is known only after import. MaxBufferSize is set
+      // only where the binding has it, as an int capped at Int32.MaxValue; any other missing
+      // property skips the rest of this block.
       try
       {
         // find binding type
@@ -112,14 +114,15 @@ namespace Alrero.ServiceProxy.WCF
           new object[] { BindingInfo.maxReceivedMessageSize }
         );
 
-        // set MaxBufferSize
-        bindingType.InvokeMember(
-          "MaxBufferSize" ,
-          System.Reflection.BindingFlags.SetProperty ,
-          null ,
-          serviceEndpoint.Binding ,
-          new object[] { (int)BindingInfo.maxReceivedMessageSize }
-        );
+        // set MaxBufferSize, where the binding has one
+        if( bindingType.GetProperty( "MaxBufferSize" ) != null )
+          bindingType.InvokeMember(
+            "MaxBufferSize" ,
+            System.Reflection.BindingFlags.SetProperty ,
+            null ,
+            serviceEndpoint.Binding ,
+            new object[] { (int)Math.Min( BindingInfo.maxReceivedMessageSize , Int32.MaxValue ) }
+          );
 
         // set MaxBufferPoolSize
         bindingType.InvokeMember(

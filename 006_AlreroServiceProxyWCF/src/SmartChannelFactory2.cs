@@ -78,6 +78,8 @@ namespace Alrero.ServiceProxy.WCF
 
       // choose best zone endpoint
       ServiceEndpoint serviceEndpoint = GetBestServiceEndpoint( serviceEndpoints );
+      if( serviceEndpoint == null )
+        throw new EndpointNotFoundException( string.Format( "No endpoint published at {0} is in an accepted security zone and scheme." , address ) );
 
       // Timeouts are set outside the try below, so they apply even when a size limit cannot be set
       // on this binding type.
@@ -86,9 +88,9 @@ namespace Alrero.ServiceProxy.WCF
 
       #region //normalize binding
       // Limits are set by name through reflection because the concrete binding type is known only
-      // after import. The first property the binding lacks throws, and every setting after it in
-      // this block is skipped. MaxBufferSize is an int, so the configured size is cast; only
-      // values up to Int32.MaxValue keep their meaning.
+      // after import. MaxBufferSize is set only where the binding has it, and as an int it takes
+      // the configured size up to Int32.MaxValue. Any other property the binding lacks throws,
+      // and every setting after it in this block is skipped.
       try
       {
         // find binding type
@@ -103,14 +105,15 @@ namespace Alrero.ServiceProxy.WCF
           new object[] { BindingInfo.maxReceivedMessageSize }
         );
 
-        // set MaxBufferSize
-        bindingType.InvokeMember(
-          "MaxBufferSize" ,
-          System.Reflection.BindingFlags.SetProperty ,
-          null ,
-          serviceEndpoint.Binding ,
-          new object[] { (int)BindingInfo.maxReceivedMessageSize }
-        );
+        // set MaxBufferSize, where the binding has one
+        if( bindingType.GetProperty( "MaxBufferSize" ) != null )
+          bindingType.InvokeMember(
+            "MaxBufferSize" ,
+            System.Reflection.BindingFlags.SetProperty ,
+            null ,
+            serviceEndpoint.Binding ,
+            new object[] { (int)Math.Min( BindingInfo.maxReceivedMessageSize , Int32.MaxValue ) }
+          );
 
         // set MaxBufferPoolSize
         bindingType.InvokeMember(

@@ -2,6 +2,7 @@ using System;
 using System.Configuration;
 using System.ServiceModel;
 using System.ServiceModel.Description;
+using System.Threading.Tasks;
 using System.Transactions;
 using Alrero.ServiceProxy.Configuration;
 using Alrero.ServiceProxy.Generic;
@@ -71,6 +72,9 @@ namespace Alrero.TaldaVia.Tests
                 Assert.Equal(TimeSpan.FromMinutes(2), binding.ReceiveTimeout);
                 Assert.Equal(65536, binding.ReaderQuotas.MaxStringContentLength);
                 Assert.Equal(16, binding.ReaderQuotas.MaxDepth);
+
+                using (IDisposable cached = new SmartChannelFactory<ITaldaVia>())
+                    Assert.Equal(endpoint.Address, ((SmartChannelFactory<ITaldaVia>)cached).Endpoint.Address);
             }
         }
 
@@ -147,6 +151,10 @@ namespace Alrero.TaldaVia.Tests
             AppDomainCacheHelper.RemoveObject("cache-test");
 
             Assert.Null(AppDomainCacheHelper.GetObject("cache-test"));
+
+            Parallel.For(0, 50000, i => AppDomainCacheHelper.SetObject("cache-test-" + i, first));
+            Parallel.For(0, 50000, i => Assert.Same(first, AppDomainCacheHelper.GetObject("cache-test-" + i)));
+            Parallel.For(0, 50000, i => AppDomainCacheHelper.RemoveObject("cache-test-" + i));
         }
 
         [Fact]

@@ -113,7 +113,7 @@ namespace Alrero.ServiceProxy.WCF.Metadata
       // The stamp is the export time, so each export writes a new value and overwrites TimeStamp
       // on this shared attribute instance. The pattern has no fractional seconds, so two exports
       // within one second produce equal text.
-      _timeStamp = DateTime.Now;
+      _timeStamp = DateTime.UtcNow;
       dtStampElement.SetAttribute( TimeStampAttributeName , _timeStamp.ToString( _cultureInfo.DateTimeFormat.UniversalSortableDateTimePattern , _cultureInfo.DateTimeFormat ) );
       // The culture name travels with the stamp so the importer can parse it with the same
       // culture's pattern.
