@@ -150,10 +150,13 @@ namespace Alrero.ServiceProxy.Generic
                     // The factory stays open: it is shared per address through
                     // AppDomainCacheHelper with the next instances.
                     var channelProxy = this.__serviceProxy as IChannel;
-                    if (channelProxy != null && channelProxy.State == CommunicationState.Faulted)
-                        channelProxy.Abort();
-                    else if (channelProxy != null)
-                        channelProxy.Close();
+                    if (channelProxy != null)
+                    {
+                        if (channelProxy.State == CommunicationState.Faulted)
+                            channelProxy.Abort();
+                        else
+                            channelProxy.Close();
+                    }
                     this.__serviceProxy = null;
                     this.__wcfServiceFactory = null;
                     break;
