@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Builds everything, then starts the backend stand-in server, fastcgi-mono-server4 with the front-tier site (007)
+# Builds everything, then starts the backend stand-in server, fastcgi-mono-server4 with the front-tier site
 # and the backend's ASMX face (/backend), and nginx in front of both, all on 127.0.0.1.
 #   ./run.sh start   prints the addresses and runs until stopped (Ctrl-C)
 #   ./run.sh test    runs the tests against what it started
@@ -19,9 +19,9 @@ ports() { sed -i "s/127.0.0.1:8082/127.0.0.1:$BACKEND_PORT/g; s/127.0.0.1:8080/1
 
 rm -rf "$out/site" "$out/backend" "$out/nginx"
 mkdir -p "$out/site/bin" "$out/backend/bin" "$out/nginx"
-cp 007_AlreroTaldaViaServiceWEB/TaldaVia.asmx 007_AlreroTaldaViaServiceWEB/TaldaVia.svc 007_AlreroTaldaViaServiceWEB/Web.config "$out/site/"
+cp Alrero.TaldaVia.ServiceWEB/TaldaVia.asmx Alrero.TaldaVia.ServiceWEB/TaldaVia.svc Alrero.TaldaVia.ServiceWEB/Web.config "$out/site/"
 cp "$out"/bin/Alrero.*.dll "$out/bin/WcfActivation.dll" "$out/site/bin/"
-cp 007_AlreroTaldaViaServiceWEB/TaldaVia.asmx stubs/BackendSite/Web.config "$out/backend/"
+cp Alrero.TaldaVia.ServiceWEB/TaldaVia.asmx stubs/BackendSite/Web.config "$out/backend/"
 cp "$out"/bin/Alrero.*.dll "$out/bin/TaldaViaBackend.exe" "$out/bin/TaldaViaBackend.xml" "$out/backend/bin/"
 ports "$out/site/Web.config" "$out/bin/Alrero.TaldaVia.Tests.dll.config" "$out/bin/Asmx.config"
 
@@ -69,7 +69,7 @@ done
 if [ "$mode" = test ]; then
   mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" "$out/bin/Alrero.TaldaVia.Tests.dll"
 else
-  echo "Front tier (007): http://127.0.0.1:$WEB_PORT/TaldaVia.asmx and http://127.0.0.1:$WEB_PORT/TaldaVia.svc"
+  echo "Front tier: http://127.0.0.1:$WEB_PORT/TaldaVia.asmx and http://127.0.0.1:$WEB_PORT/TaldaVia.svc"
   echo "Backend stand-in: http://127.0.0.1:$BACKEND_PORT/TaldaVia.svc (WCF) and http://127.0.0.1:$WEB_PORT/backend/TaldaVia.asmx (ASMX)"
   echo "Stop with Ctrl-C."
   wait

@@ -9,7 +9,7 @@ using Xunit;
 namespace Alrero.TaldaVia.Tests
 {
     /// <summary>
-    /// The web service (007) as its site joins it: ITaldaViaObject creates the proxy (002), which
+    /// The web service as its site joins it: ITaldaViaObject creates the proxy, which
     /// reaches the backend stand-in over WCF (SmartChannelFactory2) as run.sh starts it.
     /// </summary>
     public class TaldaViaServiceTests
