@@ -57,7 +57,7 @@ namespace Alrero.ServiceProxy.Generic
             }
             ClientSection mServiceConfiguration = ConfigurationManager.GetSection("wcfConfig/clientConfiguration") as ClientSection;
             // Configuration entries are keyed by the contract's full type name.
-            ServiceInfoElement mServiceInfoElement = mServiceConfiguration.ServiceMetadataInfo[typeof(IServiceContract).FullName] as ServiceInfoElement;
+            ServiceInfoElement mServiceInfoElement = mServiceConfiguration.ServiceMetadataInfo[typeof(IServiceContract).FullName];
             if (mServiceInfoElement == null)
             {
                 throw new Exception(string.Format("Service info for {0} are not provided in configuration file.", typeof(IServiceContract).FullName));

@@ -26,7 +26,7 @@ namespace Alrero.ServiceProxy.WCF
     #region //constructor method
     static ServiceEndpointCollectionRepository()
     {
-      _backgroundWorker = _backgroundWorker = new BackgroundWorker();
+      _backgroundWorker = new BackgroundWorker();
       _backgroundWorker.DoWork += new DoWorkEventHandler( RepositoryItemsInvalidation );
       _backgroundWorker.RunWorkerAsync();
     } 
@@ -48,8 +48,7 @@ namespace Alrero.ServiceProxy.WCF
         // Callers normalize to the "?wsdl" form first, so each service maps to one key.
         if( !_repository.ContainsKey( serviceMexAddress ) )
         {
-          ServiceEndpointCollection ss = null;
-          ss = Resolve(serviceMexAddress);
+          ServiceEndpointCollection ss = Resolve(serviceMexAddress);
           // The Count check keeps an empty result from being indexed.
           if( ss.Count > 0 && ss[ 0 ].Contract.Behaviors.Contains( typeof( WsdlContractTimestampAttribute ) ) )
           {

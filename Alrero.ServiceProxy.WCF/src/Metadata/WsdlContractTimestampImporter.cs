@@ -28,7 +28,7 @@ namespace Alrero.ServiceProxy.WCF.Metadata
       // Port types without documentation are left alone.
       if( context.WsdlPortType.Documentation != null && context.WsdlPortType.DocumentationElement != null )
       {
-        WsdlContractTimestampAttribute wctaDecl = new WsdlContractTimestampAttribute();
+        WsdlContractTimestampAttribute timestampAttribute = new WsdlContractTimestampAttribute();
         DateTime? stamp = null;
         CultureInfo culture = null;
         // Matched by local name and namespace, so the "rd" prefix is irrelevant.
@@ -45,9 +45,9 @@ namespace Alrero.ServiceProxy.WCF.Metadata
         // ServiceEndpointCollectionRepository.Get checks before caching.
         if( stamp.HasValue )
         {
-          wctaDecl.CultureInfo = culture;
-          wctaDecl.TimeStamp = stamp.Value;
-          context.Contract.Behaviors.Add( wctaDecl );
+          timestampAttribute.CultureInfo = culture;
+          timestampAttribute.TimeStamp = stamp.Value;
+          context.Contract.Behaviors.Add( timestampAttribute );
         }
       }
     }
