@@ -62,9 +62,9 @@ namespace Alrero.TaldaVia.Tests
         [Fact]
         public void SmartChannelFactory2TakesTheEndpointFromMetadataWithTheConfiguredLimits()
         {
-            using (IDisposable factory = new SmartChannelFactory2<ITaldaVia>())
+            using (var factory = new SmartChannelFactory2<ITaldaVia>())
             {
-                ServiceEndpoint endpoint = ((SmartChannelFactory2<ITaldaVia>)factory).Endpoint;
+                ServiceEndpoint endpoint = factory.Endpoint;
                 BasicHttpBinding binding = Assert.IsType<BasicHttpBinding>(endpoint.Binding);
 
                 Assert.EndsWith("/TaldaVia.svc/soap", endpoint.Address.Uri.AbsoluteUri);
@@ -73,8 +73,8 @@ namespace Alrero.TaldaVia.Tests
                 Assert.Equal(65536, binding.ReaderQuotas.MaxStringContentLength);
                 Assert.Equal(16, binding.ReaderQuotas.MaxDepth);
 
-                using (IDisposable cached = new SmartChannelFactory<ITaldaVia>())
-                    Assert.Equal(endpoint.Address, ((SmartChannelFactory<ITaldaVia>)cached).Endpoint.Address);
+                using (var cached = new SmartChannelFactory<ITaldaVia>())
+                    Assert.Equal(endpoint.Address, cached.Endpoint.Address);
             }
         }
 
